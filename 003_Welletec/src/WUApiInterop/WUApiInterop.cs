@@ -55,4 +55,31 @@ public interface IUpdateHistoryEntry
     [DispId(1610743814)]
     string Title { [DispId(1610743814), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)] [return: MarshalAs(UnmanagedType.BStr)] get; }
   }
+
+[Guid("816858A4-260D-4260-933A-2585F1ABC76B")]
+[TypeIdentifier]
+[ComImport]
+public interface IUpdateSession
+  {
+    /// <summary>
+    /// The five accessors ahead of it (ClientApplicationID, ReadOnly, WebProxy) are not used.
+    /// </summary>
+    void _VtblGap1_5();
+
+    [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+    [DispId(1610743811)]
+    [return: MarshalAs(UnmanagedType.Interface)]
+    IUpdateSearcher CreateUpdateSearcher();
+  }
+
+/// <summary>
+/// The coclass interface of Microsoft.Update.Session (CLSID 4CB43D7F-7EEE-4906-8698-60DA1C38F2FE).
+/// </summary>
+[Guid("816858A4-260D-4260-933A-2585F1ABC76B")]
+[CoClass(typeof(object))]
+[TypeIdentifier]
+[ComImport]
+public interface UpdateSession : IUpdateSession
+  {
+  }
 }
