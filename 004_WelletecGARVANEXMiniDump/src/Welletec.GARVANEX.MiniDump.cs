@@ -17,7 +17,7 @@ namespace Welletec.GARVANEX.MiniDump
         /// Each entry is { group label, string[] of process names }. Element 0 of each name array
         /// also serves as the group's Autor.
         /// </summary>
-        private object[] WelletecProcesses = new object[]
+        public static object[] WelletecProcesses = new object[]
         {
             new object[] { "KOMPAS-3D", new string[] { "KOMPAS", "kHome", "kStudy","kPro","kSPDS", "ksinvisible", "kViewer" } },
             new object[] { "LOODSMAN", new string[] { "Loodsman", "LoodsmanAgent", "ConfiguratorL", "LWFDesign", "WinImport", "ImportDesigner", "AppServerLoadBalancer", "AppServerLoadTracker", "Welletec.Plm.AppServer", "Welletec.Plm.AppServerNativeHost", "LoodsmanMailService", "LWFAuditSvc" } },
