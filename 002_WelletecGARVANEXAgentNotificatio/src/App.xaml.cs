@@ -9,6 +9,9 @@ using Welletec.GARVANEX.SystemDiagnostic;
 
 namespace Welletec.GARVANEX.AgentNotification
 {
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
     public partial class App : Application, INotifyPropertyChanged
     {
         /// <summary>
@@ -52,6 +55,8 @@ namespace Welletec.GARVANEX.AgentNotification
             Enabled = false;
             try
             {
+                // The settings window reads autostart only from the HKLM Run key. Per-user entries
+                // under HKCU are therefore removed at every start.
                 var RegHCU = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Default);
                 // Opened writable because DeleteValue needs it; if the Run key is absent, the
                 // exception is logged and the AutoStart cleanup below is skipped.
@@ -80,13 +85,14 @@ namespace Welletec.GARVANEX.AgentNotification
             }
 
 
-            var agentId = RegistryData.GetLocalMachineReadOnly("AgentSupervisor", "");
-            AgentId = agentId.ToString();
+            // Empty when the AgentSupervisor value is missing.
+            AgentId = RegistryData.GetLocalMachineReadOnly("AgentSupervisor", "")?.ToString() ?? "";
 
             try
             {
                 // Not awaited, so startup continues while diagnostics are written; this catch
                 // covers only starting the task.
+                // Anything thrown inside the task is not caught here.
                 Task.Run(() =>
                 {
                     DxDiagInfo.WriteDxDiagIntoFile();
@@ -114,6 +120,8 @@ namespace Welletec.GARVANEX.AgentNotification
         public static void CreateActorSystem()
         {
             var systemName = "NotificationSystem";
+            // This system listens on localhost:7084, while the service is addressed on
+            // localhost:7086. The two ports must stay different.
             // Remote provider listening on localhost port 7084 only, with messages capped near 4
             // MB by maximum-frame-size.
             NotificationSystem = ActorSystem.Create(systemName, Akka.Configuration.ConfigurationFactory.ParseString(@"

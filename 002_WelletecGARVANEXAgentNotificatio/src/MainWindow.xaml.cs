@@ -63,6 +63,7 @@ namespace Welletec.GARVANEX.AgentNotification
 
         private void senddiag_Click(object sender, RoutedEventArgs e)
         {
+            // Fixed sample data for the test send window.
             SendNotificationData sn = new SendNotificationData()
             {
                 InterfaceMessage = "QQQ",

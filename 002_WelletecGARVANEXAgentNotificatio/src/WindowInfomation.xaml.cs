@@ -17,6 +17,8 @@ namespace Welletec.GARVANEX.AgentNotification
             InitializeComponent();
             AgentId = App.AgentId;
 
+            // The version is read from HKLM. If the key is missing, CurrentVersion stays an empty
+            // string.
             var RegHCLM = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
 
             var Key = RegHCLM.OpenSubKey("SOFTWARE\\WELLETEC\\GARVANEX3.0\\DiagnosticSettings", false);
@@ -31,6 +33,10 @@ namespace Welletec.GARVANEX.AgentNotification
             DataContext = this;
         }
 
+        /// <summary>
+        /// Created on first access and then reused. The close button only hides the window, so the
+        /// same instance is shown again.
+        /// </summary>
         public static WindowInfomation Instance
 
         {

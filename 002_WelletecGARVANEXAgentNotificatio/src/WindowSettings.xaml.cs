@@ -74,6 +74,8 @@ namespace Welletec.GARVANEX.AgentNotification
 
                 // Passing this makes the picker modal to the window; on cancel LocalPath keeps its
                 // value.
+                // Assigning through the model's LocalPath setter re-runs the folder validation and
+                // updates IsValid.
                 if (dialog.ShowDialog(this) == CommonFileDialogResult.Ok)
                 {
                     Model.LocalPath = dialog.FileName;

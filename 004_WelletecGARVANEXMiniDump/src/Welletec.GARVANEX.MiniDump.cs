@@ -54,7 +54,7 @@ namespace Welletec.GARVANEX.MiniDump
                 Process[] killProcess = Process.GetProcesses();
                 foreach (Process process in killProcess)
                 {
-                    string ProcessName = process.ProcessName;
+                    string ProcessName; try { ProcessName = process.ProcessName; } catch (InvalidOperationException) { continue; } // Mono reads the name late: skip a process gone since GetProcesses
 
                     string ApplicationName = "";
                     try

@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Windows;
+using Welletec.AU.DiagnosticNotificationPlugin.Controls;
+using Welletec.GARVANEX.DiagnosticService.Common;
+
+namespace Welletec.AU.DiagnosticNotificationPlugin
+{
+    /// <summary>
+    /// Offers to send a finished report: shows the service's message and the report folder, and on
+    /// Send copies that folder into the ReportsPath folder of the diagnostic settings.
+    /// </summary>
+    public partial class SendSDReportWindow : Window
+    {
+        private readonly SendNotificationData data;
+        private readonly SendInfoDlgModel model;
+
+        public SendSDReportWindow(SendNotificationData data)
+        {
+            InitializeComponent();
+
+            this.data = data;
+            model = new SendInfoDlgModel
+            {
+                ProcessName = data.InterfaceMessage,
+                DetailsInformation = data.ReportPath,
+                FailureText = ""
+            };
+            DataContext = model;
+        }
+
+        private void btn_Send_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // A missing ReportsPath value throws here and is shown as the failure.
+                var reportsPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings").ToString();
+                var target = Path.Combine(reportsPath, new DirectoryInfo(data.ReportPath).Name);
+
+                Directory.CreateDirectory(target);
+                foreach (var dir in Directory.GetDirectories(data.ReportPath, "*", SearchOption.AllDirectories))
+                    Directory.CreateDirectory(Path.Combine(target, dir.Substring(data.ReportPath.Length).TrimStart('\\', '/')));
+                foreach (var file in Directory.GetFiles(data.ReportPath, "*", SearchOption.AllDirectories))
+                    File.Copy(file, Path.Combine(target, file.Substring(data.ReportPath.Length).TrimStart('\\', '/')), true);
+
+                model.FailureText = "";
+                model.DetailsInformation = string.Format(Properties.Resources.Dialog_SuccessText, target);
+            }
+            catch (Exception ex)
+            {
+                DiagnosticNotificationControl.Model.Logger.Error(ex.Message + " " + ex.StackTrace);
+                model.FailureText = string.Format(Properties.Resources.Dialog_FailureEnd, Properties.Resources.Dialog_FalureText, ex.Message);
+            }
+        }
+
+        private void btn_Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
