@@ -26,12 +26,16 @@ namespace Welletec.Tests
             Directory.CreateDirectory(dir);
             Process kompas = StartProduct(dir, "KOMPAS");
             Process loodsman = StartProduct(dir, "Loodsman");
+            // A shared Configurator.exe belongs to the product its command line names.
+            File.Copy("/bin/sh", Path.Combine(dir, "Configurator"));
+            Process configurator = Process.Start(new ProcessStartInfo(Path.Combine(dir, "Configurator"), "-c \"sleep 300; true\" Vertical") { UseShellExecute = false });
             try
             {
                 System.Threading.Thread.Sleep(300);
                 var miniDump = new GARVANEXMiniDump { MinidumpPath = dir };
                 Assert.Contains(miniDump.ProcessesInfo, p => (int)p[0] == kompas.Id && (string)p[1] == "KOMPAS");
                 Assert.Contains(miniDump.ProcessesInfo, p => (int)p[0] == loodsman.Id && (string)p[1] == "Loodsman");
+                Assert.Contains(miniDump.ProcessesInfo, p => (int)p[0] == configurator.Id && (string)p[1] == "Configurator");
 
                 miniDump.RunCollectors();
 
@@ -48,6 +52,8 @@ namespace Welletec.Tests
             {
                 kompas.Kill();
                 loodsman.Kill();
+                Process.Start("pkill", "-P " + configurator.Id).WaitForExit();
+                configurator.Kill();
                 kompas.WaitForExit();
                 loodsman.WaitForExit();
                 Directory.Delete(dir, true);
