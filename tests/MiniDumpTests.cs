@@ -28,7 +28,7 @@ namespace Welletec.Tests
             Process loodsman = StartProduct(dir, "Loodsman");
             // A shared Configurator.exe belongs to the product its command line names.
             File.Copy("/bin/sh", Path.Combine(dir, "Configurator"));
-            Process configurator = Process.Start(new ProcessStartInfo(Path.Combine(dir, "Configurator"), "-c \"sleep 300; true\" Vertical") { UseShellExecute = false });
+            Process configurator = Process.Start(new ProcessStartInfo(Path.Combine(dir, "Configurator"), "-c \"while sleep 1; do :; done\" Vertical") { UseShellExecute = false });
             try
             {
                 System.Threading.Thread.Sleep(300);
@@ -52,7 +52,6 @@ namespace Welletec.Tests
             {
                 kompas.Kill();
                 loodsman.Kill();
-                Process.Start("pkill", "-P " + configurator.Id).WaitForExit();
                 configurator.Kill();
                 kompas.WaitForExit();
                 loodsman.WaitForExit();

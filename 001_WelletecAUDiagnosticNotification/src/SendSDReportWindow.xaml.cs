@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Windows;
 using Welletec.AU.DiagnosticNotificationPlugin.Controls;
 using Welletec.GARVANEX.DiagnosticService.Common;
@@ -33,15 +32,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         {
             try
             {
-                // A missing ReportsPath value throws here and is shown as the failure.
-                var reportsPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings").ToString();
-                var target = Path.Combine(reportsPath, new DirectoryInfo(data.ReportPath).Name);
-
-                Directory.CreateDirectory(target);
-                foreach (var dir in Directory.GetDirectories(data.ReportPath, "*", SearchOption.AllDirectories))
-                    Directory.CreateDirectory(Path.Combine(target, dir.Substring(data.ReportPath.Length).TrimStart('\\', '/')));
-                foreach (var file in Directory.GetFiles(data.ReportPath, "*", SearchOption.AllDirectories))
-                    File.Copy(file, Path.Combine(target, file.Substring(data.ReportPath.Length).TrimStart('\\', '/')), true);
+                var target = ReportFolder.CopyToReportsPath(data.ReportPath);
 
                 model.FailureText = "";
                 model.DetailsInformation = string.Format(Properties.Resources.Dialog_SuccessText, target);

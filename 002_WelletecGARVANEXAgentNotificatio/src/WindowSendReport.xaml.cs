@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Windows;
 using Welletec.GARVANEX.DiagnosticService.Common;
 
@@ -24,16 +23,8 @@ namespace Welletec.GARVANEX.AgentNotification
         {
             try
             {
-                var reportsPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings");
-                var source = new DirectoryInfo(Data.ReportPath);
-                var target = Path.Combine(reportsPath.ToString(), source.Name);
-                foreach (var file in source.GetFiles("*", SearchOption.AllDirectories))
-                {
-                    var copy = new FileInfo(Path.Combine(target, file.FullName.Substring(source.FullName.Length).TrimStart(Path.DirectorySeparatorChar)));
-                    copy.Directory.Create();
-                    file.CopyTo(copy.FullName, true);
-                }
-                App.Logger.Info($"Отчет {source.FullName} скопирован в {target}");
+                var target = ReportFolder.CopyToReportsPath(Data.ReportPath);
+                App.Logger.Info($"Отчет {Data.ReportPath} скопирован в {target}");
                 MessageBox.Show(this, string.Format(Properties.Resources.Dialog_SuccessText, target), Properties.Resources.Dialog_UtilHeader);
                 Close();
             }

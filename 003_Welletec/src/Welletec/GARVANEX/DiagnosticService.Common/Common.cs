@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Microsoft.Win32;
 using NLog;
 
@@ -94,6 +95,30 @@ namespace Welletec.GARVANEX.DiagnosticService.Common
                     key.SetValue(name, defaultValue, kind);
                 return key.GetValue(name);
             }
+        }
+    }
+
+    /// <summary>
+    /// The send-report windows of the agent and the plug-in: a report folder is sent by copying it
+    /// into the ReportsPath folder chosen in the settings.
+    /// </summary>
+    public static class ReportFolder
+    {
+        /// <summary>
+        /// Copies reportPath with its sub-folders into ReportsPath\&lt;folder name&gt; and returns that
+        /// path. A missing ReportsPath value throws.
+        /// </summary>
+        public static string CopyToReportsPath(string reportPath)
+        {
+            var source = new DirectoryInfo(reportPath);
+            var target = Path.Combine(RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings").ToString(), source.Name);
+            foreach (var file in source.GetFiles("*", SearchOption.AllDirectories))
+            {
+                var copy = new FileInfo(Path.Combine(target, file.FullName.Substring(source.FullName.Length).TrimStart(Path.DirectorySeparatorChar)));
+                copy.Directory.Create();
+                file.CopyTo(copy.FullName, true);
+            }
+            return target;
         }
     }
 
