@@ -1,7 +1,7 @@
 // Stand-in for Topshelf (not served here). It runs the service in the console, as Topshelf does
-// when started by hand: construct, start, wait for Ctrl+C, SIGTERM or the end of standard input,
-// stop. Service-control settings (account, start mode, recovery, names) have no console meaning
-// and are only accepted.
+// when started by hand: construct, start, wait for Ctrl+C or SIGTERM, stop, then end the process
+// (exit code 0) as a stopped Windows service's process ends. Service-control settings (account,
+// start mode, recovery, names) have no console meaning and are only accepted.
 using System;
 using System.Threading;
 using Mono.Unix;
@@ -41,11 +41,11 @@ namespace Topshelf
             var ended = new ManualResetEvent(false);
             var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             new Thread(() => { UnixSignal.WaitAny(signals); ended.Set(); }) { IsBackground = true }.Start();
-            new Thread(() => { while (Console.In.ReadLine() != null) { } ended.Set(); }) { IsBackground = true }.Start();
             if (!Invoke(start)) return;
             Console.WriteLine($"{ServiceName} is running; press Ctrl+C to stop.");
             ended.WaitOne();
             Invoke(stop);
+            Environment.Exit(0);
         }
 
         private bool Invoke(Action action)

@@ -52,13 +52,9 @@ namespace Welletec.GARVANEX.DiagnosticService
                 DiagnosticServiceSystem.CreateActorSystem();
                 DiagnosticServiceSystem.Logger.Info("Служба диагностики запущена");
             }
-            /// <summary>
-            /// async void returns to Topshelf at the first await, so the stop can complete before
-            /// the actor system has terminated.
-            /// </summary>
-            public async void Stop()
+            public void Stop()
             {
-                await DiagnosticServiceSystem.actorSystem.Terminate();
+                DiagnosticServiceSystem.actorSystem.Terminate().Wait();
             }
         } 
     }
