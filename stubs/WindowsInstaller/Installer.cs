@@ -13,6 +13,9 @@ using System.Text.RegularExpressions;
 using Microsoft.Deployment.WindowsInstaller.Package;
 using Microsoft.Win32;
 
+// msiexec's stand-in removes a product through Installer.Remove.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("msiexec")]
+
 namespace Microsoft.Deployment.WindowsInstaller
 {
     public enum DatabaseOpenMode { ReadOnly = 0 }
@@ -183,7 +186,7 @@ namespace Microsoft.Deployment.WindowsInstaller
             }
         }
 
-        private static void Remove(string productCode)
+        internal static void Remove(string productCode)
         {
             var product = new ProductInstallation(productCode);
             if (!product.IsInstalled)
