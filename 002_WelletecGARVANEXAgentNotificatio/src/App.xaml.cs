@@ -124,35 +124,7 @@ namespace Welletec.GARVANEX.AgentNotification
             // localhost:7086. The two ports must stay different.
             // Remote provider listening on localhost port 7084 only, with messages capped near 4
             // MB by maximum-frame-size.
-            NotificationSystem = ActorSystem.Create(systemName, Akka.Configuration.ConfigurationFactory.ParseString(@"
-                akka 
-                { 
-                    stdout-loglevel = DEBUG
-                    loglevel = DEBUG
-                    log-config-on-start = on
-                    loggers = [""Akka.Logger.NLog.NLogLogger, Akka.Logger.NLog""]
-                    actor.provider = remote
-                    remote 
-                    {{
-                        dot-netty.tcp 
-                        {{
-                            maximum-frame-size = 4000000b
-                            hostname = localhost
-                            port = 7084         
-                        }}
-                    }}
-                    actor
-                    {{
-                        debug 
-                        {{
-                            receive = on # log any received message
-                            autoreceive= on # log automatically received messages, e.g. PoisonPill
-                            lifecycle = on # log actor lifecycle changes
-                            event-stream = on # log subscription changes for Akka.NET event stream
-                            unhandled = on # log unhandled messages sent to actors
-                        }}
-                    }}
-                }}"));
+            NotificationSystem = ActorSystem.Create(systemName, Akka.Configuration.ConfigurationFactory.ParseString(NotificationSystemConfig.Hocon));
 
             //запускаем супервизор
             NotificationSystem.ActorOf(Props.Create(() => new NotificationSupervisor()), "NotificationSupervisor");

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Akka.Actor;
+using Welletec.GARVANEX.DiagnosticService.Common;
 
 namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
 {
@@ -52,35 +53,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
             var systemName = "NotificationSystem";
             // The same system as the agent's: remote on localhost port 7084 only, so the service
             // reaches either of them at one address.
-            Model.NotificationSystem = ActorSystem.Create(systemName, Akka.Configuration.ConfigurationFactory.ParseString(@"
-                akka 
-                { 
-                    stdout-loglevel = DEBUG
-                    loglevel = DEBUG
-                    log-config-on-start = on
-                    loggers = [""Akka.Logger.NLog.NLogLogger, Akka.Logger.NLog""]
-                    actor.provider = remote
-                    remote 
-                    {{
-                        dot-netty.tcp 
-                        {{
-                            maximum-frame-size = 4000000b
-                            hostname = localhost
-                            port = 7084         
-                        }}
-                    }}
-                    actor
-                    {{
-                        debug 
-                        {{
-                            receive = on # log any received message
-                            autoreceive= on # log automatically received messages, e.g. PoisonPill
-                            lifecycle = on # log actor lifecycle changes
-                            event-stream = on # log subscription changes for Akka.NET event stream
-                            unhandled = on # log unhandled messages sent to actors
-                        }}
-                    }}
-                }}"));
+            Model.NotificationSystem = ActorSystem.Create(systemName, Akka.Configuration.ConfigurationFactory.ParseString(NotificationSystemConfig.Hocon));
 
             Model.NotificationSystem.ActorOf(Props.Create(() => new NotificationSupervisor()), "NotificationSupervisor");
         }

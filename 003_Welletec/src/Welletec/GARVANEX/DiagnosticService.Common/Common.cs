@@ -122,6 +122,43 @@ namespace Welletec.GARVANEX.DiagnosticService.Common
         }
     }
 
+    /// <summary>
+    /// Config of the actor system that the agent and the plug-in create: remote on localhost port
+    /// 7084 only, messages capped near 4 MB by maximum-frame-size.
+    /// </summary>
+    public static class NotificationSystemConfig
+    {
+        public const string Hocon = @"
+                akka 
+                { 
+                    stdout-loglevel = DEBUG
+                    loglevel = DEBUG
+                    log-config-on-start = on
+                    loggers = [""Akka.Logger.NLog.NLogLogger, Akka.Logger.NLog""]
+                    actor.provider = remote
+                    remote 
+                    {{
+                        dot-netty.tcp 
+                        {{
+                            maximum-frame-size = 4000000b
+                            hostname = localhost
+                            port = 7084         
+                        }}
+                    }}
+                    actor
+                    {{
+                        debug 
+                        {{
+                            receive = on # log any received message
+                            autoreceive= on # log automatically received messages, e.g. PoisonPill
+                            lifecycle = on # log actor lifecycle changes
+                            event-stream = on # log subscription changes for Akka.NET event stream
+                            unhandled = on # log unhandled messages sent to actors
+                        }}
+                    }}
+                }}";
+    }
+
     public static class ReportLogger
     {
         private static readonly Logger Logger = LogManager.GetLogger("ReportLogger");
