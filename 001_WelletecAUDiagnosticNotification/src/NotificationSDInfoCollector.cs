@@ -27,9 +27,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                     // application logs.
                     Report.GetApplicationLogs = false;
                     SDInfoFeedback sdInfoFeadback;
-                    // "hh" is a 12-hour clock with no AM/PM marker, so two runs twelve hours apart
-                    // on the same day produce the same file name.
-                    var localPath = Path.Combine(Path.GetTempPath(), "SD_Report_" + DateTime.Now.ToString("dd-MM-yyyy_hh-mm-ss") + ".xml");
+                    var localPath = Path.Combine(Path.GetTempPath(), "SD_Report_" + DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss") + ".xml");
 
                     try
                     {

@@ -67,6 +67,7 @@ namespace Welletec.GARVANEX.AgentNotification
                     RegHCUKey.DeleteValue("Welletec.GARVANEX.AgentNotification");
 
                 }
+                RegHCUKey.Dispose();
 
                 RegHCUKey = RegHCU.OpenSubKey(@"SOFTWARE\WELLETEC\GARVANEX3.0\DiagnosticSettings", true);
                 // Null-conditional because the DiagnosticSettings key may not exist for this user.
@@ -74,6 +75,7 @@ namespace Welletec.GARVANEX.AgentNotification
                 {
                     RegHCUKey.DeleteValue("AutoStart");
                 }
+                RegHCUKey?.Dispose();
 
                 Logger.Info("AgentNotificator запущен");
 
@@ -91,11 +93,11 @@ namespace Welletec.GARVANEX.AgentNotification
             try
             {
                 // Not awaited, so startup continues while diagnostics are written; this catch
-                // covers only starting the task.
-                // Anything thrown inside the task is not caught here.
+                // covers only starting the task, and the task logs its own failure.
                 Task.Run(() =>
                 {
-                    DxDiagInfo.WriteDxDiagIntoFile();
+                    try { DxDiagInfo.WriteDxDiagIntoFile(); }
+                    catch (Exception ex) { Logger.Error($"{ex.Message} {ex.StackTrace}"); }
                     Enabled = true;
                 });
             }

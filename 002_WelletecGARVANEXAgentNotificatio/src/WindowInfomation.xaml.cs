@@ -21,7 +21,7 @@ namespace Welletec.GARVANEX.AgentNotification
             // string.
             var RegHCLM = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
 
-            var Key = RegHCLM.OpenSubKey("SOFTWARE\\WELLETEC\\GARVANEX3.0\\DiagnosticSettings", false);
+            using (var Key = RegHCLM.OpenSubKey("SOFTWARE\\WELLETEC\\GARVANEX3.0\\DiagnosticSettings", false))
 
             if (Key != null)
             {

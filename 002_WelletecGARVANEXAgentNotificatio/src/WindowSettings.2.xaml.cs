@@ -42,7 +42,7 @@ namespace Welletec.GARVANEX.AgentNotification
             // A missing value becomes an empty string, so the setter always gets a non-null path.
             LocalPath = path == null ? "" : path.ToString();
 
-            var autorun = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false);
+            using (var autorun = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", false))
             AutoStart = autorun.GetValue("Welletec.GARVANEX.AgentNotification") != null;
         }
         /// <summary>
@@ -55,7 +55,8 @@ namespace Welletec.GARVANEX.AgentNotification
             App.NotificationSystem.ActorSelection(dataBase).Tell(new SendReportData { ServerType = ServerType, ReportPath = LocalPath });
             // The path of the running executable is sent, so the autostart entry points at this
             // process's own binary.
-            App.NotificationSystem.ActorSelection(dataBase).Tell(new AutostartData { Autostart = AutoStart, AutostartModule = Process.GetCurrentProcess().MainModule.FileName });
+            using (var currentProcess = Process.GetCurrentProcess())
+            App.NotificationSystem.ActorSelection(dataBase).Tell(new AutostartData { Autostart = AutoStart, AutostartModule = currentProcess.MainModule.FileName });
         }
     }
 }

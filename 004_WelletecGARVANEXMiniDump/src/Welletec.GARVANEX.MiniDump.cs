@@ -52,7 +52,7 @@ namespace Welletec.GARVANEX.MiniDump
             if (UnpackCollectors())
             {
                 Process[] killProcess = Process.GetProcesses();
-                foreach (Process process in killProcess)
+                foreach (Process process in killProcess) using (process)
                 {
                     string ProcessName; try { ProcessName = process.ProcessName; } catch (InvalidOperationException) { continue; } // Mono reads the name late: skip a process gone since GetProcesses
 

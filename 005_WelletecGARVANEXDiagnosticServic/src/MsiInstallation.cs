@@ -168,15 +168,15 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
             try
             {
                 RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-                RegistryKey wuKey = hklm.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\WindowsUpdate\\Auto Update\\RebootRequired", false);
+                using (RegistryKey wuKey = hklm.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\WindowsUpdate\\Auto Update\\RebootRequired", false))
                 if (wuKey != null)
                 {
                     return PendingRestartSource.WindowsUpdate;
                 }
 
                 hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-                RegistryKey computerName = hklm.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ComputerName", false);
-                RegistryKey activeName = hklm.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName", false);
+                using (RegistryKey computerName = hklm.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ComputerName", false))
+                using (RegistryKey activeName = hklm.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName", false))
                 // A configured name that differs from the active one means a rename waits for a
                 // restart.
                 if (!computerName.GetValue("ComputerName", "").ToString().Equals(activeName.GetValue("ComputerName", "").ToString()))
@@ -184,7 +184,7 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
                     return PendingRestartSource.RenameComputer;
                 }
 
-                var cbsKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Component Based Servicing\\RebootPending", false);
+                using (var cbsKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Component Based Servicing\\RebootPending", false))
                 if (cbsKey != null)
                 {
                     return PendingRestartSource.ComponentBasedServicing;
@@ -193,11 +193,15 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
                 {
                     // The Global\_MSIExecute mutex exists while another Windows Installer
                     // execution runs; OpenExisting throws when it is absent, and that exception is
-                    // ignored.
+                    // ignored. A mutex of another account that may not be opened still exists.
                     using (var mtx = System.Threading.Mutex.OpenExisting("Global\\_MSIExecute"))
                     {
                         return PendingRestartSource.WindowsInstallerAnotherPocess;
                     };
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    return PendingRestartSource.WindowsInstallerAnotherPocess;
                 }
                 catch
                 {

@@ -30,8 +30,10 @@ namespace System.Management
         public object Value { get; internal set; }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
+        public void Dispose() { }
+
         internal readonly Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         public object this[string propertyName] =>

@@ -172,9 +172,9 @@ namespace SDInfoMini
 		
 		private bool GetIsUacEnabled()
 		{
-		    var regKey = RegistryKey
+		    using (var regKey = RegistryKey
 		        .OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default)
-		        .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System");
+		        .OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"))
 
 		    // A missing EnableLUA value is read as 0 and so reported as OFF.
 		    return (int)regKey.GetValue("EnableLUA", 0) != 0;
@@ -245,7 +245,9 @@ namespace SDInfoMini
 					nameValAttr.Value = valueName;
 					valueNode.Attributes.SetNamedItem(nameValAttr);
 					XmlAttribute valueValAttr = xml.CreateAttribute("Value");
-					valueValAttr.Value = key.GetValue(valueName).ToString();
+					// Binary data is written as hex bytes and a multi-string as its strings.
+					var value = key.GetValue(valueName);
+					valueValAttr.Value = value is byte[] bytes ? BitConverter.ToString(bytes) : value is string[] strings ? string.Join(", ", strings) : value.ToString();
 					valueNode.Attributes.SetNamedItem(valueValAttr);
 					valuesNode.AppendChild(valueNode);
 				}
@@ -254,7 +256,8 @@ namespace SDInfoMini
 					KeyNode.AppendChild(valuesNode);
 				foreach (var subKey in key.GetSubKeyNames())
 				{
-					var sub = new RegistryInfo(key.OpenSubKey(subKey));
+					RegistryInfo sub;
+					using (var subRegistryKey = key.OpenSubKey(subKey)) sub = new RegistryInfo(subRegistryKey);
 					// Each child is built in its own XmlDocument, so it has to be imported before
 					// it can be appended here.
 					KeyNode.AppendChild(xml.ImportNode(sub.KeyNode, true));

@@ -49,6 +49,7 @@ namespace SDInfoMini
                 var tmp = subkey.GetValue("AgentSupervisor");
                 if (tmp != null)
                     ProcessOwnerAgentId = tmp.ToString();
+                subkey.Dispose();
             }
 
             if (IsConsoleApp)
@@ -70,6 +71,7 @@ namespace SDInfoMini
                     force = subkey.GetValue("Domain");
                     if (force != null)
                         ProcessOwnerDomain = force.ToString();
+                    subkey.Dispose();
                 }
 
                 return;
@@ -470,7 +472,8 @@ namespace SDInfoMini
             }
 
             // An unknown name returns null and is reported as not an administrator.
-            var user = UserPrincipal.FindByIdentity(context, username);
+            using (context)
+            using (var user = UserPrincipal.FindByIdentity(context, username))
             if (user != null)
             {
                 // Authorization groups include nested and built-in groups, so membership through
@@ -505,7 +508,8 @@ namespace SDInfoMini
                 // true even if dxdiag writes nothing.
                 tmp = System.IO.Path.GetTempFileName();
                 //Создаем новый процесс для запуска dxdiag
-                Process dxdiag = new Process();
+                using (Process dxdiag = new Process())
+                {
                 //Указываем exe-шник
                 dxdiag.StartInfo.FileName = "dxdiag.exe";
                 //Аргументы запуска dxdiag
@@ -517,7 +521,8 @@ namespace SDInfoMini
                 //Запускаем процесс
                 dxdiag.Start();
                 //Ждем максимум 30 секунд выполнения процесса
-                dxdiag.WaitForExit(30000);
+                if (!dxdiag.WaitForExit(30000)) dxdiag.Kill();
+                }
 
                 // If the file is still empty, LoadXml throws and the catch leaves result empty.
                 if (File.Exists(tmp))
@@ -600,7 +605,8 @@ namespace SDInfoMini
             var subkeys = rootkey.GetSubKeyNames();
             foreach (string t in subkeys)
             {
-                var subkey = rootkey.OpenSubKey(t);
+                using (var subkey = rootkey.OpenSubKey(t))
+                {
                 // The lookahead rejects only uppercase S; a name starting with lowercase s still
                 // matches.
                 if (System.Text.RegularExpressions.Regex.Match(t, "^(?!S)\\p{L}").Success)
@@ -622,7 +628,8 @@ namespace SDInfoMini
                 }
                 // Recursion happens whether or not the name matched, so versions nested under
                 // skipped keys are still found.
-                GetFXData(rootkey.OpenSubKey(t), resultlist);
+                GetFXData(subkey, resultlist);
+                }
             }
         }
         /// <summary>

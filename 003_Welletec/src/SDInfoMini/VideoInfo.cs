@@ -114,7 +114,8 @@ namespace SDInfoMini
             {
                 using (var searcher = new ManagementObjectSearcher("select * from Win32_VideoController"))
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    using (var videoControllers = searcher.Get())
+                    foreach (ManagementObject obj in videoControllers) using (obj)
                     {
                         var videokard = new VIDEO_SETTINGS();
 

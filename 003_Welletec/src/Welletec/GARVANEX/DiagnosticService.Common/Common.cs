@@ -137,26 +137,26 @@ namespace Welletec.GARVANEX.DiagnosticService.Common
                     loggers = [""Akka.Logger.NLog.NLogLogger, Akka.Logger.NLog""]
                     actor.provider = remote
                     remote 
-                    {{
+                    {
                         dot-netty.tcp 
-                        {{
+                        {
                             maximum-frame-size = 4000000b
                             hostname = localhost
                             port = 7084         
-                        }}
-                    }}
+                        }
+                    }
                     actor
-                    {{
+                    {
                         debug 
-                        {{
+                        {
                             receive = on # log any received message
                             autoreceive= on # log automatically received messages, e.g. PoisonPill
                             lifecycle = on # log actor lifecycle changes
                             event-stream = on # log subscription changes for Akka.NET event stream
                             unhandled = on # log unhandled messages sent to actors
-                        }}
-                    }}
-                }}";
+                        }
+                    }
+                }";
     }
 
     public static class ReportLogger

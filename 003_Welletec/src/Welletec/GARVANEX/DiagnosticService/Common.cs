@@ -70,7 +70,7 @@ namespace Welletec.GARVANEX.DiagnosticService
         }
 
         bool IsRunning = false;
-        bool IsSDInfoComplete = false;
+        bool IsSDInfoComplete = true;
 
         public string CurrentReportDir = "";
 
@@ -131,9 +131,9 @@ namespace Welletec.GARVANEX.DiagnosticService
                 {
                     if (!IsUponRequest)
                     {
-                        // IsSDInfoComplete is set only in the finally block of CollectSDInfo, so
-                        // TempDir is not deleted until the SDInfo export has ended, whether it
-                        // succeeded or failed.
+                        // IsSDInfoComplete is false only while CollectSDInfo runs, so TempDir is
+                        // not deleted until an SDInfo export has ended, whether it succeeded or
+                        // failed.
                         while (!IsSDInfoComplete)
                         {
                             Thread.Sleep(1000);
@@ -147,7 +147,8 @@ namespace Welletec.GARVANEX.DiagnosticService
         }
 
         /// <summary>
-        /// If any lookup fails, the exception is swallowed and the paths stay empty.
+        /// If any lookup fails, the exception is swallowed and the paths fall back to the profile's
+        /// default folders, relative when the profile is unknown too.
         /// </summary>
         public void GetProcessOwner(int processId)
         {
@@ -200,7 +201,7 @@ namespace Welletec.GARVANEX.DiagnosticService
             catch { }
             if (TempPath.Contains("%USERPROFILE%"))
                 UserTempPath = new DirectoryInfo(TempPath.Replace("%USERPROFILE%", UserPath));
-            else UserTempPath = new DirectoryInfo(TempPath);
+            else UserTempPath = new DirectoryInfo(TempPath == "" ? Path.Combine(UserPath, @"AppData\Local\Temp") : TempPath);
             // Roaming AppData is resolved under the owner's profile rather than the service
             // account's.
             UserAppdataPath = new DirectoryInfo(Path.Combine(UserPath, @"AppData\Roaming"));
@@ -208,6 +209,7 @@ namespace Welletec.GARVANEX.DiagnosticService
 
         public void CollectSDInfo()
         {
+            IsSDInfoComplete = false;
             DiagnosticServiceSystem.Logger.Info("Экспорт SDInfo для процесса " + ProcessId.ToString());
             DirectoryInfo SDInfoDir = new DirectoryInfo(Path.Combine(TempDir.FullName, "SDInfo"));
             if (!SDInfoDir.Exists) SDInfoDir.Create();
@@ -334,7 +336,10 @@ namespace Welletec.GARVANEX.DiagnosticService
                 // puts the entries under "SDInfo\" inside the zip.
                 ZipFile.CreateFromDirectory(Path.Combine(TempDir.FullName, "SDInfo"), Path.Combine(AppReportDir.FullName, "SDInfo.zip"), CompressionLevel.Optimal, true);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                DiagnosticServiceSystem.Logger.Error(ex.Message + "\r\n" + ex.StackTrace + "\r\n");
+            }
 
             try
             {

@@ -32,6 +32,7 @@ namespace Welletec.GARVANEX.DiagnosticService
                 // A DumpFolder value overrides the default of
                 // CommonApplicationData\WELLETEC\<product>\Dumps.
                 Object o = dumpsKey.GetValue("DumpFolder");
+                dumpsKey.Dispose();
 
                 if (o != null)
                 {
@@ -157,7 +158,8 @@ namespace Welletec.GARVANEX.DiagnosticService
             // Logs older than 100 days are ignored. A later file wins only if strictly newer, so
             // on a tie the first one enumerated is kept.
             DateTime lastDate = DateTime.Now - TimeSpan.FromDays(100);
-            foreach (FileInfo log in SourceDir.EnumerateFiles($@"*{ProcessId}.log"))
+            // A digit before the id would make it another process's id, e.g. 1042 for 42.
+            foreach (FileInfo log in SourceDir.EnumerateFiles($@"*{ProcessId}.log").Where(l => !System.Text.RegularExpressions.Regex.IsMatch(l.Name, $@"\d{ProcessId}\.log$")))
             {            
                 if (log.LastWriteTime > lastDate)
                 {

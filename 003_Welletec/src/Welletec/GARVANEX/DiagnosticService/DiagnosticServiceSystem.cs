@@ -25,9 +25,7 @@ namespace Welletec.GARVANEX.DiagnosticService
 
          public static void CreateActorSystem()
          {
-             // The config string contains doubled braces, but ParseString receives it as written
-             // with no string.Format step, so the HOCON parser sees literal double braces; the
-             // endpoint is localhost on port 7086 with frames up to 31457280 bytes (30 MiB).
+             // The endpoint is localhost on port 7086 with frames up to 31457280 bytes (30 MiB).
              actorSystem = ActorSystem.Create("DiagnosticSystem", 
                  ConfigurationFactory.ParseString(
                      @"
@@ -39,26 +37,26 @@ namespace Welletec.GARVANEX.DiagnosticService
                     loggers = [""Akka.Logger.NLog.NLogLogger, Akka.Logger.NLog""]
                     actor.provider = remote
                     remote 
-                    {{
+                    {
                         dot-netty.tcp 
-                        {{
+                        {
                             maximum-frame-size = 31457280b
                             hostname = localhost
                             port = 7086    
-                        }}
-                    }}
+                        }
+                    }
                     actor
-                    {{
+                    {
                         debug 
-                        {{
+                        {
                             receive = on # log any received message
                             autoreceive= on # log automatically received messages, e.g. PoisonPill
                             lifecycle = on # log actor lifecycle changes
                             event-stream = on # log subscription changes for Akka.NET event stream
                             unhandled = on # log unhandled messages sent to actors
-                        }}
-                    }}
-                }}"));
+                        }
+                    }
+                }"));
              // Other processes address the supervisor by the path /user/DiagnosticSupervisor on
              // this system, so renaming either breaks remote lookups.
              actorSystem.ActorOf(Props.Create(() => new DiagnosticSupervisor()),"DiagnosticSupervisor");
