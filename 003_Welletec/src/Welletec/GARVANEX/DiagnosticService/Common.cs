@@ -209,13 +209,13 @@ namespace Welletec.GARVANEX.DiagnosticService
 
         public void CollectSDInfo()
         {
-            IsSDInfoComplete = false;
             DiagnosticServiceSystem.Logger.Info("Экспорт SDInfo для процесса " + ProcessId.ToString());
             DirectoryInfo SDInfoDir = new DirectoryInfo(Path.Combine(TempDir.FullName, "SDInfo"));
             if (!SDInfoDir.Exists) SDInfoDir.Create();
             // The empty placeholder makes sure the SDInfo folder holds a file even if the export
             // fails, so CompressReport still finds something to zip.
             File.WriteAllText(Path.Combine(SDInfoDir.FullName, "SDInfoReport.xml"), "");
+            IsSDInfoComplete = false;
             try
             {
                 // In a domain, the process owner is impersonated through its user@domain name.
