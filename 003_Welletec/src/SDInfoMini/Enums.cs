@@ -36,15 +36,15 @@ namespace SDInfoMini
   }
   
   /// <summary>
-  /// Members rely on implicit numbering from 0, so a raw policy value 2 maps to o2; reordering
+  /// Members rely on implicit numbering from 0, so a raw policy value 2 maps to OptIn; reordering
   /// members changes that mapping.
   /// </summary>
   public enum DepPolicy
   {
-    [Description("Выключено")] o0,
-    [Description("Включено для всех процессов")] o1,
-    [Description("Только для системных процессов и служб Windows")] o2,
-    [Description("Включено для всех процессов, за исключением определенных Администратором")] o3,
+    [Description("Выключено")] AlwaysOff,
+    [Description("Включено для всех процессов")] AlwaysOn,
+    [Description("Только для системных процессов и служб Windows")] OptIn,
+    [Description("Включено для всех процессов, за исключением определенных Администратором")] OptOut,
   }
   
   /// <summary>
@@ -52,11 +52,11 @@ namespace SDInfoMini
   /// </summary>
   public enum SystemConfiguration
   {
-    [Description("Рабочая станция")] o0,
-    [Description("Рабочая станция в составе домена")] o1,
-    [Description("Сервер")] o2,
-    [Description("Сервер в составе домена")] o3,
-    [Description("Резервный контроллер домена")] o4,
-    [Description("Основной контроллер домена")] o5,
+    [Description("Рабочая станция")] StandaloneWorkstation,
+    [Description("Рабочая станция в составе домена")] MemberWorkstation,
+    [Description("Сервер")] StandaloneServer,
+    [Description("Сервер в составе домена")] MemberServer,
+    [Description("Резервный контроллер домена")] BackupDomainController,
+    [Description("Основной контроллер домена")] PrimaryDomainController,
   }
 }

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Xml;
-using Ud = Microsoft.Deployment.WindowsInstaller.Database;
 
 namespace SDInfoMini
 {
@@ -49,7 +48,7 @@ namespace SDInfoMini
 					if (primary)
 					{
 						OSName = m["Caption"] as string;
-						OSVersion = (string)m["Version"].ToString();
+						OSVersion = m["Version"].ToString();
 						// Reports the OS bitness, not the bitness of this process.
 						Is64BitOS = Environment.Is64BitOperatingSystem ? "X64" : "X86";
 						DepPolicy = EnumExtensions.ToName((DepPolicy)Convert.ToInt32(m["DataExecutionPrevention_SupportPolicy"]));
@@ -68,15 +67,15 @@ namespace SDInfoMini
 					{
 						Processors.Add(new ProcessorInfo()
 							{
-								Socket = (string)m["SocketDesignation"].ToString(),
-								Name = (string)m["Name"].ToString(),
-								Description = (string)m["Description"].ToString(),
-								Manufacturer = (string)m["Manufacturer"].ToString(),
-								Id = (string)m["ProcessorId"].ToString(),
-								Revision = (string)m["Revision"].ToString(),
-								MaxClockSpeed = (string)m["MaxClockSpeed"].ToString(),
-								NumberOfCores = (string)m["NumberOfCores"].ToString(),
-								NumberOfLogicalProcessors = (string)m["NumberOfLogicalProcessors"].ToString()
+								Socket = m["SocketDesignation"].ToString(),
+								Name = m["Name"].ToString(),
+								Description = m["Description"].ToString(),
+								Manufacturer = m["Manufacturer"].ToString(),
+								Id = m["ProcessorId"].ToString(),
+								Revision = m["Revision"].ToString(),
+								MaxClockSpeed = m["MaxClockSpeed"].ToString(),
+								NumberOfCores = m["NumberOfCores"].ToString(),
+								NumberOfLogicalProcessors = m["NumberOfLogicalProcessors"].ToString()
 							});
 					}
 				}

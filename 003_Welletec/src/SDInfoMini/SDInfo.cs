@@ -65,12 +65,12 @@ namespace SDInfoMini
                 subkey = regkey.OpenSubKey(@"SOFTWARE\WELLETEC\GARVANEX3.0\DiagnosticSettings", false);
                 if (subkey != null)
                 {
-                    var force = subkey.GetValue("UserName");
-                    if (force != null)
-                        ProcessOwnerName = force.ToString();
-                    force = subkey.GetValue("Domain");
-                    if (force != null)
-                        ProcessOwnerDomain = force.ToString();
+                    var value = subkey.GetValue("UserName");
+                    if (value != null)
+                        ProcessOwnerName = value.ToString();
+                    value = subkey.GetValue("Domain");
+                    if (value != null)
+                        ProcessOwnerDomain = value.ToString();
                     subkey.Dispose();
                 }
 
@@ -239,7 +239,7 @@ namespace SDInfoMini
             // written.
             if (os.Processors.Count > 0)
             {
-                var pocessorsdnode = xml.CreateNode(XmlNodeType.Element, "Processors", null);
+                var processorsnode = xml.CreateNode(XmlNodeType.Element, "Processors", null);
                 os.Processors.ForEach(
                     (p) =>
                     {
@@ -282,10 +282,10 @@ namespace SDInfoMini
                         processornode.AppendChild(newnode);
 
 
-                        pocessorsdnode.AppendChild(processornode);
+                        processorsnode.AppendChild(processornode);
                     }
                 );
-                hwnode.AppendChild(pocessorsdnode);
+                hwnode.AppendChild(processorsnode);
             }
 
 

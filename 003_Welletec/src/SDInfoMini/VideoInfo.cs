@@ -47,17 +47,17 @@ namespace SDInfoMini
 
         public string AdapterDACType { get; set; } = "";
 
-        public long AdapterRAM { get; set; } = (long)0;
+        public long AdapterRAM { get; set; } = 0;
 
         public string Availability { get; set; } = "";
 
-        public int ConfigManagerErrorCode { get; set; } = (int)0;
+        public int ConfigManagerErrorCode { get; set; } = 0;
 
         public string Caption { get; set; } = "";
 
-        public int CurrentHorizontalResolution { get; set; } = (int)0;
+        public int CurrentHorizontalResolution { get; set; } = 0;
 
-        public int CurrentVerticalResolution { get; set; } = (int)0;
+        public int CurrentVerticalResolution { get; set; } = 0;
 
         public string DeviceID { get; set; } = "";
 
@@ -78,9 +78,9 @@ namespace SDInfoMini
 
         public string Name { get; set; } = "";
 
-        public int VideoArchitecture { get; set; } = (int)0;
+        public int VideoArchitecture { get; set; } = 0;
 
-        public int VideoMemoryType { get; set; } = (int)0;
+        public int VideoMemoryType { get; set; } = 0;
 
         public string AgentId { get; private set; }
 
@@ -226,7 +226,6 @@ namespace SDInfoMini
                 if (IsConsoleApp)
                     Console.WriteLine(E.Message + "\n" + E.StackTrace);
             }
-            return;
         }
 
         /// <summary>

@@ -162,26 +162,26 @@ namespace Welletec.GARVANEX.DiagnosticService
                 foreach (ManagementObject mo in moc)
                 {
                     String[] argList = new string[] { String.Empty, String.Empty };
-                    String[] sidDa = new string[] { String.Empty };
+                    String[] ownerSid = new string[] { String.Empty };
                     
                     // GetOwner returns 0 on success and fills argList with the user name at [0]
                     // and the domain at [1].
                     int owner = Convert.ToInt32(mo.InvokeMethod("GetOwner", argList));
-                    int sidRes = Convert.ToInt32(mo.InvokeMethod("GetOwnerSid", sidDa));
+                    int sidRes = Convert.ToInt32(mo.InvokeMethod("GetOwnerSid", ownerSid));
                     if (owner == 0)
                     {
                         UserName = argList[0];
                         UserDomain = argList[1];
                         DiagnosticServiceSystem.Logger.Info(String.Format("pid={0}|{1}@{2}", processId, UserName, UserDomain));
                         // NTAccount takes the domain first and the name second.
-                        NTAccount f = new NTAccount(argList[1], argList[0]);
-                        SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
-                        string UserProfQuery = @"Select * From Win32_UserProfile Where SID = '" + s.Value + "'";
+                        NTAccount account = new NTAccount(argList[1], argList[0]);
+                        SecurityIdentifier sid = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
+                        string UserProfQuery = @"Select * From Win32_UserProfile Where SID = '" + sid.Value + "'";
                         ManagementObjectSearcher SearchUserProf = new ManagementObjectSearcher(UserProfQuery);
-                        ManagementObjectCollection Uf = SearchUserProf.Get();
-                        foreach (ManagementObject mph in Uf)
+                        ManagementObjectCollection profiles = SearchUserProf.Get();
+                        foreach (ManagementObject profile in profiles)
                         {
-                            foreach (PropertyData pr in mph.Properties)
+                            foreach (PropertyData pr in profile.Properties)
                             {
                                 if (pr.Name.Equals("LocalPath", StringComparison.InvariantCultureIgnoreCase))
                                     UserPath = pr.Value.ToString();
@@ -189,11 +189,11 @@ namespace Welletec.GARVANEX.DiagnosticService
                         }
                         String EnvQuery = @"Select * From Win32_Environment Where UserName = '" + argList[1].Replace("'", @"\'") + @"\\" + argList[0].Replace("'", @"\'") + "'";
                         ManagementObjectSearcher SearchEnviron = new ManagementObjectSearcher(EnvQuery);
-                        ManagementObjectCollection Vf = SearchEnviron.Get();
-                        foreach (ManagementObject mph in Vf)
+                        ManagementObjectCollection variables = SearchEnviron.Get();
+                        foreach (ManagementObject variable in variables)
                         {
-                            if (mph["Name"].ToString().Equals("TEMP", StringComparison.CurrentCultureIgnoreCase))
-                                TempPath = mph["VariableValue"].ToString();
+                            if (variable["Name"].ToString().Equals("TEMP", StringComparison.CurrentCultureIgnoreCase))
+                                TempPath = variable["VariableValue"].ToString();
                         }
                     }
                 }
@@ -751,8 +751,6 @@ namespace Welletec.GARVANEX.DiagnosticService
     {
         public static bool IsInDomain()
         {
-            bool result;
-
             var status = Win32.NetJoinStatus.NetSetupUnknownStatus;
 
             var pDomain = IntPtr.Zero;
@@ -765,8 +763,7 @@ namespace Welletec.GARVANEX.DiagnosticService
             if (errorCode == 0)
             {
                 // Only a domain join counts; a workgroup or an unjoined machine gives false.
-                result = status == Win32.NetJoinStatus.NetSetupDomainName;
-                return result;
+                return status == Win32.NetJoinStatus.NetSetupDomainName;
             }
             else
             {
