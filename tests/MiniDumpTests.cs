@@ -40,9 +40,9 @@ namespace Welletec.Tests
                 miniDump.RunCollectors();
 
                 string dumps = Path.Combine(dir, "MiniDumps");
-                Assert.True(new FileInfo(Path.Combine(dumps, $"KOMPAS.exe.{kompas.Id}.dmp")).Length > 0, string.Join("\n", miniDump.OtputMessages));
-                Assert.True(new FileInfo(Path.Combine(dumps, $"Loodsman.exe.{loodsman.Id}.dmp")).Length > 0, string.Join("\n", miniDump.OtputMessages));
-                Assert.True(new FileInfo(Path.Combine(dumps, $"Loodsman.exe.{loodsman.Id}.txt")).Length > 0, string.Join("\n", miniDump.OtputMessages));
+                Assert.True(new FileInfo(Path.Combine(dumps, $"KOMPAS.exe.{kompas.Id}.dmp")).Length > 0, string.Join("\n", miniDump.OutputMessages));
+                Assert.True(new FileInfo(Path.Combine(dumps, $"Loodsman.exe.{loodsman.Id}.dmp")).Length > 0, string.Join("\n", miniDump.OutputMessages));
+                Assert.True(new FileInfo(Path.Combine(dumps, $"Loodsman.exe.{loodsman.Id}.txt")).Length > 0, string.Join("\n", miniDump.OutputMessages));
                 Assert.False(File.Exists(Path.Combine(dumps, $"KOMPAS.exe.{kompas.Id}.txt")));
 
                 miniDump.Dispose();

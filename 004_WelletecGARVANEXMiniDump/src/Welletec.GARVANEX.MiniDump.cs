@@ -37,9 +37,9 @@ namespace Welletec.GARVANEX.MiniDump
         private List<String[]> X86Process = new List<String[]>() { };
         private List<String[]> X64Process = new List<String[]>() { };
 
-        private DirectoryInfo TempCollectprsDir = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "MiniDumpCollectors"));
+        private DirectoryInfo TempCollectorsDir = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "MiniDumpCollectors"));
 
-        public List<String> OtputMessages = new List<string>();
+        public List<String> OutputMessages = new List<string>();
         public List<object[]> ProcessesInfo = new List<object[]>();
         /// <summary>
         /// Set this before RunCollectors. Dumps go to MinidumpPath\MiniDumps, and with "" that
@@ -51,8 +51,8 @@ namespace Welletec.GARVANEX.MiniDump
             // If unpacking fails the constructor throws, so no instance exists to Dispose.
             if (UnpackCollectors())
             {
-                Process[] killProcess = Process.GetProcesses();
-                foreach (Process process in killProcess) using (process)
+                Process[] processes = Process.GetProcesses();
+                foreach (Process process in processes) using (process)
                 {
                     string ProcessName; try { ProcessName = process.ProcessName; } catch (InvalidOperationException) { continue; } // Mono reads the name late: skip a process gone since GetProcesses
 
@@ -106,9 +106,9 @@ namespace Welletec.GARVANEX.MiniDump
                         // LOODSMAN. The LOODSMAN check in RunCollector relies on it matching
                         // case-insensitively.
                         string Autor = ((object[])Processes[1])[0].ToString();
-                        foreach (var ProcessList in (String[])Processes[1])
+                        foreach (var GroupProcessName in (String[])Processes[1])
                         {
-                            if (ProcessName.Equals(ProcessList.ToString()))
+                            if (ProcessName.Equals(GroupProcessName))
                             {
                                 // The stored name is process.ProcessName, not the remapped one, so
                                 // the dump file name matches the real executable. A process whose
@@ -168,7 +168,7 @@ namespace Welletec.GARVANEX.MiniDump
             //запускаем сборщик
             using (Process ToDump = new Process())
             {
-                ToDump.StartInfo.FileName = Path.Combine(TempCollectprsDir.FullName, IsX64Process ? "x64.exe" : "x86.exe");
+                ToDump.StartInfo.FileName = Path.Combine(TempCollectorsDir.FullName, IsX64Process ? "x64.exe" : "x86.exe");
                 ToDump.StartInfo.Arguments = ProcessID + " \"" + Path.Combine(MinidumpPath, "MiniDumps") + "\"";
                 ToDump.StartInfo.UseShellExecute = false;
                 ToDump.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -177,8 +177,8 @@ namespace Welletec.GARVANEX.MiniDump
                 ToDump.Start();
                 // Output is read before waiting, so the helper is not blocked on a full pipe.
                 // ReadToEnd returns only when the helper closes stdout.
-                OtputMessages.Add(ToDump.StandardOutput.ReadToEnd());
-                OtputMessages.Add(ToDump.StandardError.ReadToEnd());
+                OutputMessages.Add(ToDump.StandardOutput.ReadToEnd());
+                OutputMessages.Add(ToDump.StandardError.ReadToEnd());
                 ToDump.WaitForExit(30000);
             }
 
@@ -199,8 +199,8 @@ namespace Welletec.GARVANEX.MiniDump
                     ProcessDbgData.StartInfo.RedirectStandardOutput = true;
                     ProcessDbgData.StartInfo.RedirectStandardError = true;
                     ProcessDbgData.Start();
-                    OtputMessages.Add(ProcessDbgData.StandardOutput.ReadToEnd());
-                    OtputMessages.Add(ProcessDbgData.StandardError.ReadToEnd());
+                    OutputMessages.Add(ProcessDbgData.StandardOutput.ReadToEnd());
+                    OutputMessages.Add(ProcessDbgData.StandardError.ReadToEnd());
                     ProcessDbgData.WaitForExit(30000);
                 }
             }
@@ -209,10 +209,10 @@ namespace Welletec.GARVANEX.MiniDump
         {
             try
             {
-                if (!TempCollectprsDir.Exists) TempCollectprsDir.Create();
+                if (!TempCollectorsDir.Exists) TempCollectorsDir.Create();
                 // Existing helpers are overwritten each run.
-                File.WriteAllBytes(Path.Combine(TempCollectprsDir.FullName, "x64.exe"), Properties.Resources.Welletec_GARVANEX_MiniDumpProcX64);
-                File.WriteAllBytes(Path.Combine(TempCollectprsDir.FullName, "x86.exe"), Properties.Resources.Welletec_GARVANEX_MiniDumpProcX86);
+                File.WriteAllBytes(Path.Combine(TempCollectorsDir.FullName, "x64.exe"), Properties.Resources.Welletec_GARVANEX_MiniDumpProcX64);
+                File.WriteAllBytes(Path.Combine(TempCollectorsDir.FullName, "x86.exe"), Properties.Resources.Welletec_GARVANEX_MiniDumpProcX86);
                 return true;
             }
             catch
@@ -224,7 +224,7 @@ namespace Welletec.GARVANEX.MiniDump
         /// This recursively removes the whole MiniDumpCollectors folder, including anything else
         /// placed there.
         /// </summary>
-        private void DeleteCollectors() => TempCollectprsDir.Delete(true);
+        private void DeleteCollectors() => TempCollectorsDir.Delete(true);
 
 
 

@@ -66,7 +66,7 @@ namespace Welletec.GARVANEX.DiagnosticService
                     tempDir.Create();
                     miniDump.MinidumpPath = tempDir.FullName;
                     miniDump.RunCollectors();
-                    miniDump.OtputMessages.Where(m => !String.IsNullOrWhiteSpace(m)).ToList().ForEach(m => DiagnosticServiceSystem.Logger.Info(m));
+                    miniDump.OutputMessages.Where(m => !String.IsNullOrWhiteSpace(m)).ToList().ForEach(m => DiagnosticServiceSystem.Logger.Info(m));
 
                     Context.System.ActorSelection(NotificationDispather + "/NotificationSDInfoCollector").Tell(new CollectSDInfo());
 
