@@ -43,8 +43,8 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
             {
                 // System.Version throws if the package's ProductVersion is not a dotted numeric
                 // string; the normalized text is used in the log file name.
-                System.Version db2Version = new System.Version(installPackage.Property["ProductVersion"]);
-                ProductVersion = db2Version.ToString();
+                System.Version packageVersion = new System.Version(installPackage.Property["ProductVersion"]);
+                ProductVersion = packageVersion.ToString();
 
                 // check if the application is already installed
                 ProductInstallation productInstallation = new ProductInstallation(installPackage.Property["ProductCode"]);
@@ -65,11 +65,11 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
                         // token.
                         Arguments = "REMOVE=ALL ";
                     }
-                    else if (productInstallation.ProductVersion.Equals(db2Version) && !Program.Uninstall)
+                    else if (productInstallation.ProductVersion.Equals(packageVersion) && !Program.Uninstall)
                     {
                         IsApplicable = false;
                     }
-                    else if (productInstallation.ProductVersion < db2Version && !Program.Uninstall)
+                    else if (productInstallation.ProductVersion < packageVersion && !Program.Uninstall)
                     {
                         OldInstallationLocalCache = productInstallation.LocalPackage;
                         IsUpgrade = true;
@@ -89,7 +89,7 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
             }
         }
 
-        internal int UnistallOldVersion()
+        internal int UninstallOldVersion()
         {
             using (var p = new Process())
             {
@@ -133,7 +133,7 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
                 Program.ExitCode = 3010;
                 return;
             }
-            Program.ExitCode = UnistallOldVersion();
+            Program.ExitCode = UninstallOldVersion();
             if (Program.ExitCode != 0 && GetRestartPending() != PendingRestartSource.NoRestart)
             {
                 Program.ExitCode = 3010;
@@ -197,7 +197,7 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
                     using (var mtx = System.Threading.Mutex.OpenExisting("Global\\_MSIExecute"))
                     {
                         return PendingRestartSource.WindowsInstallerAnotherPocess;
-                    };
+                    }
                 }
                 catch (UnauthorizedAccessException)
                 {
@@ -210,7 +210,7 @@ namespace Welletec.GARVANEX.DiagnosticService.Setup
                 if (Installer.RebootRequired)
                 {
                     return PendingRestartSource.WindowsInstallerRebootRequired;
-                };
+                }
             }
             catch
             {
