@@ -8,7 +8,7 @@ namespace Welletec.GARVANEX.AgentNotification
         public NotificationSupervisor()
         {
            
-            Context.ActorOf(Props.Create(() => new NotificationDispather()), $"NotificationDispather");
+            Context.ActorOf(Props.Create(() => new NotificationDispather()), "NotificationDispather");
 
         }
 

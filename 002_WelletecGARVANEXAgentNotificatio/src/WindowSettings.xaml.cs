@@ -8,7 +8,7 @@ namespace Welletec.GARVANEX.AgentNotification
 {
     public partial class WindowSettings : Window
     {
-        public Welletec.GARVANEX.AgentNotification.WindowSettingsModel Model;
+        public WindowSettingsModel Model;
 
         public WindowSettings()
         {

@@ -51,12 +51,12 @@ namespace Welletec.GARVANEX.AgentNotification
         /// </summary>
         public void Save()
         {
-            var dataBase = "akka.tcp://DiagnosticSystem@localhost:7086/user/DiagnosticSupervisor/DiagnosticEventWatcher";
-            App.NotificationSystem.ActorSelection(dataBase).Tell(new SendReportData { ServerType = ServerType, ReportPath = LocalPath });
+            var watcherPath = "akka.tcp://DiagnosticSystem@localhost:7086/user/DiagnosticSupervisor/DiagnosticEventWatcher";
+            App.NotificationSystem.ActorSelection(watcherPath).Tell(new SendReportData { ServerType = ServerType, ReportPath = LocalPath });
             // The path of the running executable is sent, so the autostart entry points at this
             // process's own binary.
             using (var currentProcess = Process.GetCurrentProcess())
-            App.NotificationSystem.ActorSelection(dataBase).Tell(new AutostartData { Autostart = AutoStart, AutostartModule = currentProcess.MainModule.FileName });
+            App.NotificationSystem.ActorSelection(watcherPath).Tell(new AutostartData { Autostart = AutoStart, AutostartModule = currentProcess.MainModule.FileName });
         }
     }
 }
