@@ -21,12 +21,12 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                 {
                     Context.Watch(Sender);
                     DiagnosticNotificationControl.Model.Logger.Info("Запущен сбора отчета SD_Info 3");
-                    ReportLogger.SendLogMessage(string.Format("Сбор отчета запущен через AgentNotificator\r\n"), MessageTypes.Info);
+                    ReportLogger.SendLogMessage("Сбор отчета запущен через AgentNotificator\r\n", MessageTypes.Info);
 
                     // This static flag is set before GetReport, so the report is built without
                     // application logs.
                     Report.GetApplicationLogs = false;
-                    SDInfoFeedback sdInfoFeadback;
+                    SDInfoFeedback sdInfoFeedback;
                     var localPath = Path.Combine(Path.GetTempPath(), "SD_Report_" + DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss") + ".xml");
 
                     try
@@ -34,7 +34,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                         // Exactly one of SDTempPath and SDExceptionMessage is set, which lets the
                         // receiver tell success from failure.
                         XmlReport.CreateReport(new Report().GetReport(), localPath);
-                        sdInfoFeadback = new SDInfoFeedback()
+                        sdInfoFeedback = new SDInfoFeedback()
                         {
                             SDTempPath = localPath,
                             SDExceptionMessage = null
@@ -43,7 +43,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                     }
                     catch (Exception e)
                     {
-                        sdInfoFeadback = new SDInfoFeedback()
+                        sdInfoFeedback = new SDInfoFeedback()
                         {
                             SDTempPath = null,
                             SDExceptionMessage = e.Message + " " + e.StackTrace
@@ -53,7 +53,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                     // Feedback is sent after both success and failure. Only an exception from the
                     // send itself ends in the outer catch.
                     DiagnosticNotificationControl.Model.NotificationSystem.ActorSelection(
-                        "akka.tcp://DiagnosticSystem@localhost:7086/user/DiagnosticSupervisor/DiagnosticEventWatcher").Tell(sdInfoFeadback);
+                        "akka.tcp://DiagnosticSystem@localhost:7086/user/DiagnosticSupervisor/DiagnosticEventWatcher").Tell(sdInfoFeedback);
                 
                 }
                 catch (Exception e)
